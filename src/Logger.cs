@@ -11,17 +11,19 @@ namespace RalmeZa.GlobalLogger
     {
         public static void WriteLine(string message)
         {
+            EventHandler<ProgressChangedArgs> handler = m_lineProgressCompleteEvent;
             ProgressChangedArgs args = new ProgressChangedArgs(message);
 
-            if (m_lineProgressCompleteEvent != null)
-                m_lineProgressCompleteEvent(null, args);
+            if (handler != null)
+                handler(null, args);
         }
 
         public static void WriteLine(string message, CancellationToken cancelToken)
         {
+            EventHandler<ProgressChangedArgs> handler = m_lineProgressCompleteEvent;
             // When cancellation has been requested, nothing is raised.
-            if (!cancelToken.IsCancellationRequested && m_lineProgressCompleteEvent != null)
-                m_lineProgressCompleteEvent(null, new ProgressChangedArgs(message));
+            if (!cancelToken.IsCancellationRequested && handler != null)
+                handler(null, new ProgressChangedArgs(message));
         }
 
         public static void ReportComplete(string Message, bool Cancelled)
@@ -38,10 +40,11 @@ namespace RalmeZa.GlobalLogger
 
         public static void ReportPercentage(int percentage, string status)
         {
+            EventHandler<PercentageProgressArgs> handler = m_percentageProgressCompleteEvent;
             PercentageProgressArgs args = new PercentageProgressArgs(percentage, status);
 
-            if (m_percentageProgressCompleteEvent != null)
-                m_percentageProgressCompleteEvent(null, args);
+            if (handler != null)
+                handler(null, args);
         }
 
         public static void ReportPercentage(int percentage, string status, CancellationToken cancelToken)
@@ -50,10 +53,11 @@ namespace RalmeZa.GlobalLogger
             if (cancelToken.IsCancellationRequested)
                 return;
 
+            EventHandler<PercentageProgressArgs> handler = m_percentageProgressCompleteEvent;
             PercentageProgressArgs args = new PercentageProgressArgs(percentage, status);
 
-            if (m_percentageProgressCompleteEvent != null)
-                m_percentageProgressCompleteEvent(null, args);
+            if (handler != null)
+                handler(null, args);
         }
 
         public static void ReportPercentage(int top, int bottom, string status)
@@ -246,7 +250,7 @@ namespace RalmeZa.GlobalLogger
 
         public bool Cancelled { get; set; }
 
-        private string Message { get; set; }
+        public string Message { get; set; }
 
         public string JobId { get; set; }
 
@@ -279,6 +283,7 @@ namespace RalmeZa.GlobalLogger
     {
         public int Percentage { get; set; }
         public string Status { get; set; }
+        public string JobId { get; set; }
 
         public PercentageProgressArgs(int percentage, string status)
         {
@@ -290,6 +295,7 @@ namespace RalmeZa.GlobalLogger
         {
             Percentage = percentage;
             Status = status;
+            JobId = jobId;
         }
 
         public PercentageProgressArgs()

@@ -11,7 +11,7 @@ namespace RalmeZa.GlobalLogger
     {
         public static void WriteLine(string message)
         {
-            EventHandler<ProgressChangedArgs> handler = m_lineProgressCompleteEvent;
+            EventHandler<ProgressChangedArgs> handler = m_lineWrittenEvent;
             ProgressChangedArgs args = new ProgressChangedArgs(message);
 
             if (handler != null)
@@ -20,7 +20,7 @@ namespace RalmeZa.GlobalLogger
 
         public static void WriteLine(string message, CancellationToken cancelToken)
         {
-            EventHandler<ProgressChangedArgs> handler = m_lineProgressCompleteEvent;
+            EventHandler<ProgressChangedArgs> handler = m_lineWrittenEvent;
             // When cancellation has been requested, nothing is raised.
             if (!cancelToken.IsCancellationRequested && handler != null)
                 handler(null, new ProgressChangedArgs(message));
@@ -30,7 +30,7 @@ namespace RalmeZa.GlobalLogger
         {
             // This uses a single read of the field, so the check and the invocation see the same
             // list.
-            EventHandler<ProgressCompleteArgs> progressComplete = m_blockProgressCompleteEvent;
+            EventHandler<ProgressCompleteArgs> progressComplete = m_completedEvent;
 
             ProgressCompleteArgs args = new ProgressCompleteArgs(Message, Cancelled);
 
@@ -40,7 +40,7 @@ namespace RalmeZa.GlobalLogger
 
         public static void ReportPercentage(int percentage, string status)
         {
-            EventHandler<PercentageProgressArgs> handler = m_percentageProgressCompleteEvent;
+            EventHandler<PercentageProgressArgs> handler = m_progressChangedEvent;
             PercentageProgressArgs args = new PercentageProgressArgs(percentage, status);
 
             if (handler != null)
@@ -53,7 +53,7 @@ namespace RalmeZa.GlobalLogger
             if (cancelToken.IsCancellationRequested)
                 return;
 
-            EventHandler<PercentageProgressArgs> handler = m_percentageProgressCompleteEvent;
+            EventHandler<PercentageProgressArgs> handler = m_progressChangedEvent;
             PercentageProgressArgs args = new PercentageProgressArgs(percentage, status);
 
             if (handler != null)
@@ -64,7 +64,7 @@ namespace RalmeZa.GlobalLogger
         {
             // The handler list is copied once, so a concurrent unsubscribe cannot turn the field
             // null between the check and the call.
-            EventHandler<PercentageProgressArgs> handler = m_percentageProgressCompleteEvent;
+            EventHandler<PercentageProgressArgs> handler = m_progressChangedEvent;
 
             // The operands are widened to double so the division keeps its fraction. For example,
             // 1 of 3 gives 33 rather than 0.
@@ -82,7 +82,7 @@ namespace RalmeZa.GlobalLogger
             if (cancelToken.IsCancellationRequested)
                 return;
 
-            EventHandler<PercentageProgressArgs> handler = m_percentageProgressCompleteEvent;
+            EventHandler<PercentageProgressArgs> handler = m_progressChangedEvent;
 
             // Convert.ToInt32 rounds to the nearest integer, with halves going to the even value.
             // For example, 1 of 8 gives 12.5, reported as 12, and 3 of 8 gives 37.5, reported as
@@ -116,13 +116,13 @@ namespace RalmeZa.GlobalLogger
             }
         }
 
-        private static EventHandler<ProgressChangedArgs> m_lineProgressCompleteEvent;
+        private static EventHandler<ProgressChangedArgs> m_lineWrittenEvent;
 
         public static event EventHandler<ProgressChangedArgs> LineWritten
         {
             add
             {
-                EventHandler<ProgressChangedArgs> handle = m_lineProgressCompleteEvent;
+                EventHandler<ProgressChangedArgs> handle = m_lineWrittenEvent;
                 EventHandler<ProgressChangedArgs> assumed;
 
                 do
@@ -134,13 +134,13 @@ namespace RalmeZa.GlobalLogger
                     // The exchange only succeeds if the field still holds the list this pass
                     // started from. Otherwise another thread changed it meanwhile, and the loop
                     // retries with the list it got back, so concurrent subscribers are never lost.
-                    handle = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressChangedArgs>>(ref m_lineProgressCompleteEvent, newHandle, assumed);
+                    handle = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressChangedArgs>>(ref m_lineWrittenEvent, newHandle, assumed);
                 }
                 while (handle != assumed);
             }
             remove
             {
-                EventHandler<ProgressChangedArgs> handler = m_lineProgressCompleteEvent;
+                EventHandler<ProgressChangedArgs> handler = m_lineWrittenEvent;
                 EventHandler<ProgressChangedArgs> assumed;
 
                 do
@@ -152,71 +152,71 @@ namespace RalmeZa.GlobalLogger
                     EventHandler<ProgressChangedArgs> removeHandle = (EventHandler<ProgressChangedArgs>)Delegate.Remove(assumed, value);
                     // This retries just like the add accessor, so a removal racing an add never
                     // discards the other change.
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressChangedArgs>>(ref m_lineProgressCompleteEvent, removeHandle, assumed);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressChangedArgs>>(ref m_lineWrittenEvent, removeHandle, assumed);
                 }
                 while (handler != assumed);
             }
         }
 
-        private static EventHandler<ProgressCompleteArgs> m_blockProgressCompleteEvent;
+        private static EventHandler<ProgressCompleteArgs> m_completedEvent;
 
         public static event EventHandler<ProgressCompleteArgs> Completed
         {
             add
             {
-                EventHandler<ProgressCompleteArgs> handle = m_blockProgressCompleteEvent;
+                EventHandler<ProgressCompleteArgs> handle = m_completedEvent;
                 EventHandler<ProgressCompleteArgs> assumed;
 
                 do
                 {
                     assumed = handle;
                     EventHandler<ProgressCompleteArgs> newHandle = (EventHandler<ProgressCompleteArgs>)Delegate.Combine(assumed, value);
-                    handle = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressCompleteArgs>>(ref m_blockProgressCompleteEvent, newHandle, assumed);
+                    handle = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressCompleteArgs>>(ref m_completedEvent, newHandle, assumed);
                 }
                 while (handle != assumed);
             }
             remove
             {
-                EventHandler<ProgressCompleteArgs> handler = m_blockProgressCompleteEvent;
+                EventHandler<ProgressCompleteArgs> handler = m_completedEvent;
                 EventHandler<ProgressCompleteArgs> assumed;
 
                 do
                 {
                     assumed = handler;
                     EventHandler<ProgressCompleteArgs> removeHandle = (EventHandler<ProgressCompleteArgs>)Delegate.Remove(assumed, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressCompleteArgs>>(ref m_blockProgressCompleteEvent, removeHandle, assumed);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressCompleteArgs>>(ref m_completedEvent, removeHandle, assumed);
                 }
                 while (handler != assumed);
             }
         }
 
-        private static EventHandler<PercentageProgressArgs> m_percentageProgressCompleteEvent;
+        private static EventHandler<PercentageProgressArgs> m_progressChangedEvent;
 
         public static event EventHandler<PercentageProgressArgs> ProgressChanged
         {
             add
             {
-                EventHandler<PercentageProgressArgs> handle = m_percentageProgressCompleteEvent;
+                EventHandler<PercentageProgressArgs> handle = m_progressChangedEvent;
                 EventHandler<PercentageProgressArgs> assumed;
 
                 do
                 {
                     assumed = handle;
                     EventHandler<PercentageProgressArgs> newHandle = (EventHandler<PercentageProgressArgs>)Delegate.Combine(assumed, value);
-                    handle = System.Threading.Interlocked.CompareExchange<EventHandler<PercentageProgressArgs>>(ref m_percentageProgressCompleteEvent, newHandle, assumed);
+                    handle = System.Threading.Interlocked.CompareExchange<EventHandler<PercentageProgressArgs>>(ref m_progressChangedEvent, newHandle, assumed);
                 }
                 while (handle != assumed);
             }
             remove
             {
-                EventHandler<PercentageProgressArgs> handler = m_percentageProgressCompleteEvent;
+                EventHandler<PercentageProgressArgs> handler = m_progressChangedEvent;
                 EventHandler<PercentageProgressArgs> assumed;
 
                 do
                 {
                     assumed = handler;
                     EventHandler<PercentageProgressArgs> removeHandle = (EventHandler<PercentageProgressArgs>)Delegate.Remove(assumed, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PercentageProgressArgs>>(ref m_percentageProgressCompleteEvent, removeHandle, assumed);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PercentageProgressArgs>>(ref m_progressChangedEvent, removeHandle, assumed);
                 }
                 while (handler != assumed);
             }

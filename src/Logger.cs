@@ -134,7 +134,7 @@ namespace RalmeZa.GlobalLogger
                     // The exchange only succeeds if the field still holds the list this pass
                     // started from. Otherwise another thread changed it meanwhile, and the loop
                     // retries with the list it got back, so concurrent subscribers are never lost.
-                    handle = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressChangedArgs>>(ref m_lineWrittenEvent, newHandle, assumed);
+                    handle = Interlocked.CompareExchange(ref m_lineWrittenEvent, newHandle, assumed);
                 }
                 while (handle != assumed);
             }
@@ -152,7 +152,7 @@ namespace RalmeZa.GlobalLogger
                     EventHandler<ProgressChangedArgs> removeHandle = (EventHandler<ProgressChangedArgs>)Delegate.Remove(assumed, value);
                     // This retries just like the add accessor, so a removal racing an add never
                     // discards the other change.
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressChangedArgs>>(ref m_lineWrittenEvent, removeHandle, assumed);
+                    handler = Interlocked.CompareExchange(ref m_lineWrittenEvent, removeHandle, assumed);
                 }
                 while (handler != assumed);
             }
@@ -171,7 +171,7 @@ namespace RalmeZa.GlobalLogger
                 {
                     assumed = handle;
                     EventHandler<ProgressCompleteArgs> newHandle = (EventHandler<ProgressCompleteArgs>)Delegate.Combine(assumed, value);
-                    handle = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressCompleteArgs>>(ref m_completedEvent, newHandle, assumed);
+                    handle = Interlocked.CompareExchange(ref m_completedEvent, newHandle, assumed);
                 }
                 while (handle != assumed);
             }
@@ -184,7 +184,7 @@ namespace RalmeZa.GlobalLogger
                 {
                     assumed = handler;
                     EventHandler<ProgressCompleteArgs> removeHandle = (EventHandler<ProgressCompleteArgs>)Delegate.Remove(assumed, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressCompleteArgs>>(ref m_completedEvent, removeHandle, assumed);
+                    handler = Interlocked.CompareExchange(ref m_completedEvent, removeHandle, assumed);
                 }
                 while (handler != assumed);
             }
@@ -203,7 +203,7 @@ namespace RalmeZa.GlobalLogger
                 {
                     assumed = handle;
                     EventHandler<PercentageProgressArgs> newHandle = (EventHandler<PercentageProgressArgs>)Delegate.Combine(assumed, value);
-                    handle = System.Threading.Interlocked.CompareExchange<EventHandler<PercentageProgressArgs>>(ref m_progressChangedEvent, newHandle, assumed);
+                    handle = Interlocked.CompareExchange(ref m_progressChangedEvent, newHandle, assumed);
                 }
                 while (handle != assumed);
             }
@@ -216,7 +216,7 @@ namespace RalmeZa.GlobalLogger
                 {
                     assumed = handler;
                     EventHandler<PercentageProgressArgs> removeHandle = (EventHandler<PercentageProgressArgs>)Delegate.Remove(assumed, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PercentageProgressArgs>>(ref m_progressChangedEvent, removeHandle, assumed);
+                    handler = Interlocked.CompareExchange(ref m_progressChangedEvent, removeHandle, assumed);
                 }
                 while (handler != assumed);
             }

@@ -68,7 +68,7 @@ namespace RalmeZa.GlobalLogger
 
             // The operands are widened to double so the division keeps its fraction. For example,
             // 1 of 3 gives 33 rather than 0.
-            int returnPercent = Convert.ToInt32(((double)top / (double)bottom) * 100);
+            int returnPercent = Convert.ToInt32(((double)top / bottom) * 100);
 
             PercentageProgressArgs args = new PercentageProgressArgs(returnPercent, status);
 
@@ -88,7 +88,7 @@ namespace RalmeZa.GlobalLogger
             // For example, 1 of 8 gives 12.5, reported as 12, and 3 of 8 gives 37.5, reported as
             // 38. A bottom of zero makes the quotient infinite or NaN, and the conversion then
             // throws OverflowException.
-            int returnPercent = Convert.ToInt32(((double)top / (double)bottom) * 100);
+            int returnPercent = Convert.ToInt32(((double)top / bottom) * 100);
 
             PercentageProgressArgs args = new PercentageProgressArgs(returnPercent, status);
 
